@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Pairs a client with its player GameObject.
+/// </summary>
+public class Client {
+	public GameObject player;
+}
