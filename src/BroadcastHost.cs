@@ -27,7 +27,8 @@ public class BroadcastHost
 	private Socket broadcastHostSocket;
 	private bool isRunning;
 	private short portNumber = 7142;
-	private string broadcastAddress = "224.5.6.7";
+	public string broadcastAddress = "224.5.6.7";
+	public string subnetBroadcastAddress = "255.255.255.255";
 	private byte[] kPrivateKey = new byte[] { 0, 0, 0, 0 };
 	public HostInfo hostInfo = new HostInfo();
 	
@@ -86,7 +87,7 @@ public class BroadcastHost
 		{
             Debug.LogError("Looping host broadcast.");
 	        broadcastHostSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-	        IPEndPoint broadcastEndPoint = new IPEndPoint( IPAddress.Broadcast, portNumber );
+	        IPEndPoint broadcastEndPoint = new IPEndPoint( IPAddress.Parse( subnetBroadcastAddress ), portNumber );
 	        IPAddress endPointIpAddress = IPAddress.Parse(broadcastAddress);
 	
 	        // Without the Broadcast option, sending to the broadcast address is refused.

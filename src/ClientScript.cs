@@ -228,7 +228,7 @@ public class ClientScript : MonoBehaviour {
 		PacketType packetType = (PacketType)bytes[currentBufferIndex];
 		currentBufferIndex += 1;
 
-		if( packetType == PacketType.kUpdatePositions )
+		if( packetType == PacketType.kPlayer )
 		{
 			return ReceiveAllPositions( ref bytes, ref currentBufferIndex );
 		}
@@ -472,7 +472,7 @@ public class ClientScript : MonoBehaviour {
 		byte[] bytes = new byte[kPacketSize];
         int currentBufferIndex = 0;
 
-        bytes[currentBufferIndex] = (byte)PacketType.kUpdatePositions;
+        bytes[currentBufferIndex] = (byte)PacketType.kPlayer;
         currentBufferIndex += 1;
 
         Array.Copy(BitConverter.GetBytes(Player.position.x), 0, bytes, currentBufferIndex, 4);

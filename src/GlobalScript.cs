@@ -73,7 +73,7 @@ public class GlobalScript : MonoBehaviour {
     {
       ClientScript.UnitializedClientData data = uninstantiatedClients.Dequeue();
       Debug.LogError("Got unit data.");
-      if (data.type == ClientType.player)
+      if (data.type == ClientScript.UnitializedClientType.kPlayer)
       {
         Debug.LogError("Trying to make new client.");
         WorldGameObject worldGameObject = new WorldGameObject();

@@ -15,6 +15,7 @@ public class NetworkMenu: MonoBehaviour
     public static bool isServer = true;
     public static bool isConnected = false;
 
+    public string serverIP = "203.0.113.10";
     public short hostPort = 7337;
     public int hostSlots = 16;
     public string hostName = "Hello World";
@@ -38,10 +39,10 @@ public class NetworkMenu: MonoBehaviour
 		    // controls, and once connected it shows only the connection count and a Stop button.
 		    if (!isConnected) 
 		    {
-			       // This button always connects to the fixed address in the call, not to
-			       // connectionIP, but it uses the port typed into the field below.
+			       // This button connects to serverIP, not to connectionIP, but it uses the port
+			       // typed into the field below.
 			       if (GUILayout.Button("Connect to server", GUILayout.Width(140)))
-                if (GlobalScript.client.Begin("203.0.113.10", directHostPort))
+                if (GlobalScript.client.Begin(serverIP, directHostPort))
                 {
                     isConnected = true;
 					         isServer = false;
