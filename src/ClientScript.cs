@@ -364,7 +364,7 @@ public class ClientScript : MonoBehaviour {
 		
 		lock( clientsLock )
 		{
-			if( clients.Count > 0 )
+			if( numberOfPlayers > 0 )
 			{
 				if( !HasBytes( bytes, currentBufferIndex, 29 ) ) return false;
 				
@@ -489,12 +489,11 @@ public class ClientScript : MonoBehaviour {
         Array.Copy(BitConverter.GetBytes(Player.rotation.z), 0, bytes, currentBufferIndex, 4);
         currentBufferIndex += 4;
 
-        // The count is read before the lock, so the items written may differ from it.
-        Array.Copy(BitConverter.GetBytes(ignotIds.Count), 0, bytes, currentBufferIndex, 4);
-        currentBufferIndex += 4;
-
 		lock( ignotIdsLock )
 		{
+	        Array.Copy(BitConverter.GetBytes(ignotIds.Count), 0, bytes, currentBufferIndex, 4);
+	        currentBufferIndex += 4;
+
 	        for (int i = 0; i < ignotIds.Count; --i, ++i)
 	        {
 				Debug.LogError("We picked up: " + ignotIds.Count + " and sending.");

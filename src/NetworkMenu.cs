@@ -101,16 +101,15 @@ public class NetworkMenu: MonoBehaviour
             {
                 GlobalScript.server = new ServerScript();
                 // The server binds to connectionIP, the same field used for joining. The broadcast
-                // info is only filled in after Begin succeeds, so a failed host leaves it
-                // unchanged.
+                // info is filled in before Begin, which starts the broadcast thread that reads it.
+                GlobalScript.broadcastHost.hostInfo.port = hostPort;
+                GlobalScript.broadcastHost.hostInfo.numberOfSlots = hostSlots;
+                GlobalScript.broadcastHost.hostInfo.serverName = hostName;
+                GlobalScript.broadcastHost.hostInfo.mapName = hostMapName;
                 if (GlobalScript.server.Begin(connectionIP, hostPort))
                 {
                     isConnected = true;
 					          isServer = true;
-                    GlobalScript.broadcastHost.hostInfo.port = hostPort;
-                    GlobalScript.broadcastHost.hostInfo.numberOfSlots = hostSlots;
-                    GlobalScript.broadcastHost.hostInfo.serverName = hostName;
-                    GlobalScript.broadcastHost.hostInfo.mapName = hostMapName;
                 }
             }
 

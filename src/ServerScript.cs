@@ -51,6 +51,7 @@ public class ServerScript
         public bool anyClientsDisconnected;  // If clients are disconnected set this bool.
         public byte score = 0;     
         public bool notificationReceived = false;
+        public bool chatReceived = false;
        
         public ServerClient(Thread thread, Socket socket, Vector3 position, Vector3 rotation, uint playerIndex)
         {
@@ -206,6 +207,7 @@ public class ServerScript
 
 			Thread.Sleep(1000);
             bool check = true;
+            List<ServerClient> clientsToCheck;
 
             lock (clientThreadsLock)
             {
@@ -217,15 +219,17 @@ public class ServerScript
                         break;
                     }
                 }
-                
+                clientsToCheck = new List<ServerClient>(clientThreads);
+            }
 
-                for (int i = 0; i < clientThreads.Count; i++)
+                // Checked without the lock: a peek can wait for the next packet, which the client's
+                // own thread sends only after taking the lock.
+                for (int i = 0; i < clientsToCheck.Count; i++)
 				{
-				    if ((IsClientConnected(ref clientThreads[i].socket) == false))
+				    if ((IsClientConnected(ref clientsToCheck[i].socket) == false))
 				    {
 					    Debug.LogError("Client disconnected from server.");
-					    RemoveClient(clientThreads[i]);
-					    i--;
+					    RemoveClient(clientsToCheck[i]);
 				    }                     
 				    else
 				    {
@@ -233,6 +237,8 @@ public class ServerScript
 				    }
 				}
 
+            lock (clientThreadsLock)
+            {
                 lock (clientThreadsLock)
                     Debug.LogError("Client threads: " + clientThreads.Count);
 			
@@ -301,10 +307,10 @@ public class ServerScript
                 ServerClient serverClient = new ServerClient(thread, acceptedSocket, Vector3.zero, Vector3.zero, currentPlayerId);
                 currentPlayerId += 1;
 
-                thread.Start(serverClient);
-
                 lock (clientThreadsLock)
                     clientThreads.Add(serverClient);
+
+                thread.Start(serverClient);
             }
             catch (SocketException e)
             {            
@@ -336,7 +342,7 @@ public class ServerScript
 					}
 				}
 
-                if (sendChatMessageToPlayers == true) {
+                if (sendChatMessageToPlayers == true && !client.chatReceived) {
                     if (SendChatPacket(ref client) == false) { break;}
                 }
                 else {
@@ -390,7 +396,7 @@ public class ServerScript
 			lock (ignotCountLock)
 			{
 				lock (ClientScript.ignotIdsLock) {
-                    Array.Copy(BitConverter.GetBytes(ignotIds.Count), 0, bytes, currentBufferIndex, 4);
+                    Array.Copy(BitConverter.GetBytes(sendIgnotToPlayers && !client.notificationReceived ? ignotIds.Count : 0), 0, bytes, currentBufferIndex, 4);
 					currentBufferIndex += 4;
                     if (sendIgnotToPlayers == true)
                     {   
@@ -460,6 +466,7 @@ public class ServerScript
             currentBufferIndex += 4;
         }
         client.socket.Send(bytes);
+        client.chatReceived = true;
 
         lock (chatCountLock)
             chatCount++;
@@ -597,6 +604,9 @@ public class ServerScript
 		lock(chatCountLock) {
 			chatCount = 0;
 			sendChatMessageToPlayers = true;
+			lock (clientThreadsLock)
+				foreach (ServerClient serverClient in clientThreads)
+					serverClient.chatReceived = false;
 		}
 
 		return true;
