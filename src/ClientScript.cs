@@ -257,8 +257,8 @@ public class ClientScript : MonoBehaviour {
 		int numberOfRemovedPlayers = BitConverter.ToInt32( bytes, currentBufferIndex );
 		currentBufferIndex += 4;
 		
-		// A removed id clears the matching entry and the world object at the same index, so
-		// clients and worldObjects must stay aligned.
+		// A removed id clears the matching entry and its world object: the one at the same index
+		// once the dead ones that Update has not yet removed are skipped.
 		for( int i = 0; i < numberOfRemovedPlayers; ++i )
 		{
 			if( !HasBytes( bytes, currentBufferIndex, 4 ) ) return false;
@@ -273,7 +273,10 @@ public class ClientScript : MonoBehaviour {
                 {
                     if( clients[ j ].playerId == currentPlayerId )
                     {
-                        GlobalScript.worldObjects[ j ].dead = true;
+                        int objectIndex = j;
+                        for( int k = 0; k <= objectIndex; ++k )
+                            if( GlobalScript.worldObjects[ k ].dead ) ++objectIndex;
+                        GlobalScript.worldObjects[ objectIndex ].dead = true;
                         clients.RemoveAt( j );
                         --j;
                         continue;
