@@ -7,6 +7,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using UnityEngine;
 
@@ -82,17 +83,12 @@ public static class Program
     /// <summary>
     /// Carries out one command and returns the time until which the next one waits.
     /// </summary>
-    static DateTime Command(string command)
+    public static DateTime Command(string command)
     {
         string[] words = command.Split(new[] { ' ' }, 3);
         switch (words[0])
         {
-            case "show":
-                foreach (string line in GUI.lines) Console.WriteLine(line);
-                foreach (GameObject g in GameObject.scene)
-                    if (g.activeSelf) Console.WriteLine(g.name + " at " + g.transform.position);
-                Console.WriteLine("cursor locked: " + Screen.lockCursor);
-                break;
+            case "show": Console.Write(Show()); break;
             case "click": GUI.clicked = command.Substring(6); break;
             case "type": GUI.typed[int.Parse(words[1])] = words.Length > 2 ? words[2] : ""; break;
             case "key": keyDown = (KeyCode)Enum.Parse(typeof(KeyCode), words[1]); break;
@@ -102,6 +98,19 @@ public static class Program
             default: Console.WriteLine("unknown command: " + command); break;
         }
         return DateTime.Now;
+    }
+
+    /// <summary>
+    /// The last frame's GUI lines, each active object with its position, and whether the cursor is
+    /// locked.
+    /// </summary>
+    public static string Show()
+    {
+        StringBuilder screen = new StringBuilder();
+        foreach (string line in GUI.lines) screen.AppendLine(line);
+        foreach (GameObject g in GameObject.scene)
+            if (g.activeSelf) screen.AppendLine(g.name + " at " + g.transform.position);
+        return screen.AppendLine("cursor locked: " + Screen.lockCursor).ToString();
     }
 
     /// <summary>
