@@ -35,10 +35,10 @@ public static class Program
         DateTime waitUntil = DateTime.Now;
         while (true)
         {
+            Frame();
             string command;
             if (DateTime.Now >= waitUntil && commands.TryTake(out command))
                 waitUntil = Command(command);
-            Frame();
             Thread.Sleep((int)(kFrameTime * 1000));
         }
     }
