@@ -118,6 +118,10 @@ public class ClientScript : MonoBehaviour {
 	{
 		isRunning = false;
 		
+		// Ended here, or it would stop the session a second time on seeing the closed socket, even
+		// after the player has hosted or joined again.
+		if( connectionCheckThread != Thread.CurrentThread ) connectionCheckThread.Abort();
+		
 		GlobalScript.broadcastClient.Begin();
 		
 		try
