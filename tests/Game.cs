@@ -70,7 +70,7 @@ public class Game : IDisposable
             while (output.TryTake(out line, 10000) && !line.StartsWith("cursor locked")) lines.AppendLine(line);
             screen = lines.ToString();
         } while (!condition(screen) && ++tries < 50);
-        Assert.True(condition(screen), screen);
+        Assert.True(condition(screen), screen + log);
         return screen;
     }
 
