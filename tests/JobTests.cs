@@ -78,14 +78,17 @@ public class JobTests : SceneTests
     }
 
     [Fact]
-    public void MovesAreSeenByEveryOtherPlayer()
+    public void MovesReachTheServerAndEveryOtherPlayer()
     {
-        using (Game.Host(7417))
+        Scene.Do("type 3 7417", "click Host");
+        using (Game mover = Game.Join(7417))
         using (Game other = Game.Join(7417))
         {
-            JoinAfter(other, 7417);
-            Scene.Do("axis Horizontal 1", "axis Horizontal 0");
-            other.WaitFor("OtherPlayer(Clone) at " + Global.player.transform.position);
+            mover.WaitFor("OtherPlayer(Clone)");
+            mover.Do("axis Horizontal 1", "axis Horizontal 0");
+            string moved = Regex.Match(mover.WaitFor(screen => !screen.Contains("\nPlayer at (0.0, 0.0, 0.0)")), "\nPlayer at (.*)").Groups[1].Value;
+            Scene.WaitUntil(() => GlobalScript.server.clientThreads.Exists(client => client.position.ToString() == moved));
+            other.WaitFor("OtherPlayer(Clone) at " + moved);
         }
     }
 
