@@ -112,7 +112,7 @@ public class BroadcastClient
 			{
 				try
 				{
-			        broadcastClientSocket.Bind(hostEndPoint);
+			        if( !broadcastClientSocket.IsBound ) broadcastClientSocket.Bind(hostEndPoint);
 			        broadcastClientSocket.ReceiveFrom( bytes, ref senderEndpoint );
 					
 					broadcastClientSocket.Close();

@@ -129,10 +129,18 @@ public class BroadcastHost
 			currentBufferIndex += mapNameBytes.Length;
 			
             Debug.LogError("Sending broadcast messages.");
-            broadcastHostSocket.SendTo(bytes, broadcastEndPoint);
-			
-			IPEndPoint endPointEndPoint = new IPEndPoint( endPointIpAddress, portNumber );
-            broadcastHostSocket.SendTo(bytes, endPointEndPoint);
+			// A failed send is logged, and the next pass tries again.
+			try
+			{
+				broadcastHostSocket.SendTo(bytes, broadcastEndPoint);
+				
+				IPEndPoint endPointEndPoint = new IPEndPoint( endPointIpAddress, portNumber );
+				broadcastHostSocket.SendTo(bytes, endPointEndPoint);
+			}
+			catch( Exception e )
+			{
+				Debug.LogError( e.Message );
+			}
 			
 			// Each send uses its own socket, closed at once, so Stop mostly finds a closed socket
 			// and logs its error path.

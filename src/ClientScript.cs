@@ -103,6 +103,8 @@ public class ClientScript : MonoBehaviour {
         catch (Exception e)
         {
             Debug.LogError(e.Message);
+            isRunning = false;
+            clientSocket.Close();
             return false;
         }
 		
@@ -195,7 +197,7 @@ public class ClientScript : MonoBehaviour {
 
     /// <summary>
     /// Strict turns: one packet is received before each one is sent; any failure ends the loop and
-    /// the session stops reporting.
+    /// stops the session.
     /// </summary>
     void ClientThread(System.Object param)
     {
@@ -214,7 +216,9 @@ public class ClientScript : MonoBehaviour {
 		    }
 		}
 		
-		isRunning = false;
+		// Stopped here unless the player already did, or the check thread would leave the session
+		// open with no one swapping packets.
+		if( isRunning ) Stop();
 		
 		Debug.LogError("Client thread stopped.");
     }
@@ -225,7 +229,14 @@ public class ClientScript : MonoBehaviour {
 
         int currentBufferIndex = 0;
 		
-		clientSocket.Receive(bytes);
+		// A packet can arrive in pieces; a closed connection gives 0 bytes.
+		int received = 0;
+		while( received < kPacketSize )
+		{
+			int count = clientSocket.Receive( bytes, received, (int)kPacketSize - received, SocketFlags.None );
+			if( count == 0 ) return false;
+			received += count;
+		}
 
 		// The first byte picks the packet type; an unknown type returns false and ends the client
 		// thread.
@@ -314,9 +325,8 @@ public class ClientScript : MonoBehaviour {
 		    uint currentPlayerId = BitConverter.ToUInt32( bytes, currentBufferIndex );
 			currentBufferIndex += 4;
 			
-			// A new player is known only by an id above any seen before, so ids must grow; players
-			// are not added in a packet that also carries items.
-			if( highestPlayerId < currentPlayerId && numberOfRemovedIgnots == 0 )
+			// A new player is known only by an id above any seen before, so ids must grow.
+			if( highestPlayerId < currentPlayerId )
 			{
 				Debug.LogError("Player added.");
 				ClientData newClient = new ClientData();
@@ -330,7 +340,10 @@ public class ClientScript : MonoBehaviour {
 				UnitializedClientData newClientData = new UnitializedClientData();
 				newClientData.type = UnitializedClientType.kPlayer;
 				// The game object is created later from this queue, not on this thread.
-				GlobalScript.uninstantiatedClients.Enqueue( newClientData );
+				lock( clientsLock )
+				{
+					GlobalScript.uninstantiatedClients.Enqueue( newClientData );
+				}
 				
 				highestPlayerId = currentPlayerId;
 			}

@@ -71,7 +71,10 @@ public class GlobalScript : MonoBehaviour {
     // Create new clients if any are waiting to be spawned.
     while (uninstantiatedClients.Count > 0)
     {
-      ClientScript.UnitializedClientData data = uninstantiatedClients.Dequeue();
+      ClientScript.UnitializedClientData data;
+      // The network thread enqueues under the same lock.
+      lock (ClientScript.clientsLock)
+        data = uninstantiatedClients.Dequeue();
       Debug.LogError("Got unit data.");
       if (data.type == ClientScript.UnitializedClientType.kPlayer)
       {

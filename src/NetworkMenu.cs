@@ -63,8 +63,8 @@ public class NetworkMenu: MonoBehaviour
 
             GUILayout.Label("Host Info", GUILayout.Width(kShortTextFieldWidth));
             // Wrapped in try because short.Parse throws on text that is empty or not a number.
-            // Without the catch, the exception would leave BeginHorizontal unmatched for that
-            // frame.
+            // The catch ends the row, or the exception would leave BeginHorizontal unmatched for
+            // that frame.
             try 
 			      {
 				        GUILayout.BeginHorizontal();
@@ -74,6 +74,7 @@ public class NetworkMenu: MonoBehaviour
 			      }
             catch( Exception ) 
 			      {
+				        GUILayout.EndHorizontal();
 			      }
 
             try 
@@ -85,6 +86,7 @@ public class NetworkMenu: MonoBehaviour
 			      }
             catch( Exception ) 
 			      {
+				        GUILayout.EndHorizontal();
 			      }
 
 			      GUILayout.BeginHorizontal();

@@ -101,6 +101,7 @@ public class ServerScript
         catch (Exception e)
         {
             Debug.LogError("Exception making server socket");
+            serverSocket.Close();
             return false;
         }
 
@@ -280,7 +281,8 @@ public class ServerScript
         
         client.socket.Close(kTimeout);
         Debug.LogError("Client socket closed.");
-        clientsThatDisconnected.Add(client.playerId);
+        lock (clientThreadsLock)
+            clientsThatDisconnected.Add(client.playerId);
 
         lock (clientThreadsLock)
         {
@@ -505,7 +507,14 @@ public class ServerScript
     bool ReceivePacket(ref ServerClient client)
     {
          byte[] bytes = new byte[kPacketSize];        
-         client.socket.Receive(bytes);
+         // A packet can arrive in pieces; a closed connection gives 0 bytes.
+         int received = 0;
+         while (received < kPacketSize)
+         {
+             int count = client.socket.Receive(bytes, received, (int)kPacketSize - received, SocketFlags.None);
+             if (count == 0) return false;
+             received += count;
+         }
 
          int currentBufferIndex = 0;
 

@@ -35,11 +35,15 @@ public class RuleTests : SceneTests
         using (Socket socket = server.AcceptSocket())
         {
             server.Stop();
-            int ingots = GameObject.FindGameObjectsWithTag("GoldIgnot").Length;
-            // Players 5 and 6, then this player's own record, 9.
-            Assert.True(Turn(socket, Packet(0, new[] { 3, 0, 0 }, 5, 6, 9)));
+            // Players 5 and 6 beside a picked ingot, then this player's own record, 9, in two pieces.
+            byte[] packet = Packet(0, new[] { 3, 0, 1, 3 }, 5, 6, 9);
+            socket.Send(packet, 5, SocketFlags.None);
+            Thread.Sleep(100);
+            socket.Send(packet, 5, 1019, SocketFlags.None);
+            Assert.True(Turn(socket, null));
             Scene.WaitUntil(() => GlobalScript.worldObjects.Count == 2);
             Scene.WaitFor("You are player 9");
+            int ingots = GameObject.FindGameObjectsWithTag("GoldIgnot").Length;
 
             // Both removed, and an ingot id that no ingot has.
             Assert.True(Turn(socket, Packet(0, new[] { 1, 2, 5, 6, 1, 99 }, 9)));
@@ -54,7 +58,7 @@ public class RuleTests : SceneTests
     [InlineData(0, 1, 0, 300)] // a player packet with more ingot ids than it can hold
     [InlineData(1, 5000)]      // a chat message longer than the packet
     [InlineData(7)]            // an unknown packet type
-    public void PacketThatCannotBeReadEndsTheClientThread(int type, params int[] values)
+    public void PacketThatCannotBeReadStopsTheSession(int type, params int[] values)
     {
         TcpListener server = new TcpListener(IPAddress.Loopback, 7431);
         server.Start();
@@ -64,9 +68,25 @@ public class RuleTests : SceneTests
             server.Stop();
             Assert.True(Turn(socket, Packet(0, new[] { 1, 0, 0 }, 9)));
             Assert.False(Turn(socket, Packet((byte)type, values)));
+            Scene.WaitUntil(() => !NetworkMenu.isConnected);
         }
-        // The client's connection check sees the closed socket, or has stopped with its thread.
-        Thread.Sleep(1500);
+    }
+
+    [Fact]
+    public void ServerReadsAPacketThatArrivesInPieces()
+    {
+        Scene.Do("type 3 7433", "click Host");
+        using (TcpClient player = new TcpClient("127.0.0.1", 7433))
+        {
+            Assert.True(Turn(player.Client, null));
+            // Position (1, 2, 3), no rotation, no ingots.
+            byte[] packet = Packet(0, new[] { 0, 0, 0, 0, 0, 0, 0 });
+            for (int i = 0; i < 3; i++) BitConverter.GetBytes(i + 1f).CopyTo(packet, 1 + 4 * i);
+            player.Client.Send(packet, 5, SocketFlags.None);
+            Thread.Sleep(100);
+            player.Client.Send(packet, 5, 1019, SocketFlags.None);
+            Scene.WaitUntil(() => GlobalScript.server.clientThreads[0].position.ToString() == "(1.0, 2.0, 3.0)");
+        }
     }
 
     [Fact]
