@@ -281,11 +281,11 @@ public class ServerScript
         
         client.socket.Close(kTimeout);
         Debug.LogError("Client socket closed.");
-        lock (clientThreadsLock)
-            clientsThatDisconnected.Add(client.playerId);
 
         lock (clientThreadsLock)
         {
+            clientsThatDisconnected.Add(client.playerId);
+
             //notify all clients to remove player.
             for (int i = 0; i < clientThreads.Count; i++)
             {

@@ -80,7 +80,7 @@ public class RuleTests : SceneTests
         {
             Assert.True(Turn(player.Client, null));
             // Position (1, 2, 3), no rotation, no ingots.
-            byte[] packet = Packet(0, new[] { 0, 0, 0, 0, 0, 0, 0 });
+            byte[] packet = Packet(0, new int[7]);
             for (int i = 0; i < 3; i++) BitConverter.GetBytes(i + 1f).CopyTo(packet, 1 + 4 * i);
             player.Client.Send(packet, 5, SocketFlags.None);
             Thread.Sleep(100);
