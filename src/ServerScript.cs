@@ -567,12 +567,14 @@ public class ServerScript
             lock (ClientScript.ignotIdsLock)
                 ignotIds.Add(tempIndex);
 
-			lock(ignotCountLock) {
-				ignotCount = 0;
-				sendIgnotToPlayers = true;
-			}
+			// Under clientThreadsLock, which SendPlayerPacket holds throughout, so no client thread
+			// counts a notification between the reset of the count and that of the flags.
 			lock (clientThreadsLock)
 			{
+				lock(ignotCountLock) {
+					ignotCount = 0;
+					sendIgnotToPlayers = true;
+				}
 				for (int ii = 0; ii < clientThreads.Count; ++ii)
 				{
 					clientThreads[ii].notificationReceived = false;
