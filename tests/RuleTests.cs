@@ -85,7 +85,7 @@ public class RuleTests : SceneTests
             player.Client.Send(packet, 5, SocketFlags.None);
             Thread.Sleep(100);
             player.Client.Send(packet, 5, 1019, SocketFlags.None);
-            Scene.WaitUntil(() => GlobalScript.server.clientThreads[0].position.ToString() == "(1.0, 2.0, 3.0)");
+            Scene.WaitUntil(() => GlobalScript.server.clientThreads.Exists(client => client.position.ToString() == "(1.0, 2.0, 3.0)"));
         }
     }
 
