@@ -97,8 +97,8 @@ public class BroadcastClient
 		while( isRunning )
 		{
 	        broadcastClientSocket = new Socket( AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp );
-	        IPEndPoint hostEndPoint = new IPEndPoint( IPAddress.Any, portNumber );
-	        IPAddress broadcastEndpoint = IPAddress.Parse( broadcastAddress );
+	        IPEndPoint localEndPoint = new IPEndPoint( IPAddress.Any, portNumber );
+	        IPAddress broadcastIpAddress = IPAddress.Parse( broadcastAddress );
 	
 	        byte[] bytes = new byte[ kBufferSize ];
 	
@@ -112,7 +112,7 @@ public class BroadcastClient
 			{
 				try
 				{
-			        if( !broadcastClientSocket.IsBound ) broadcastClientSocket.Bind(hostEndPoint);
+			        if( !broadcastClientSocket.IsBound ) broadcastClientSocket.Bind(localEndPoint);
 			        broadcastClientSocket.ReceiveFrom( bytes, ref senderEndpoint );
 					
 					broadcastClientSocket.Close();

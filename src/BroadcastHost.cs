@@ -87,8 +87,8 @@ public class BroadcastHost
 		{
             Debug.LogError("Looping host broadcast.");
 	        broadcastHostSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-	        IPEndPoint broadcastEndPoint = new IPEndPoint( IPAddress.Parse( subnetBroadcastAddress ), portNumber );
-	        IPAddress endPointIpAddress = IPAddress.Parse(broadcastAddress);
+	        IPEndPoint subnetBroadcastEndPoint = new IPEndPoint( IPAddress.Parse( subnetBroadcastAddress ), portNumber );
+	        IPAddress broadcastIpAddress = IPAddress.Parse(broadcastAddress);
 	
 	        // Without the Broadcast option, sending to the broadcast address is refused.
 	        broadcastHostSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
@@ -132,10 +132,10 @@ public class BroadcastHost
 			// A failed send is logged, and the next pass tries again.
 			try
 			{
-				broadcastHostSocket.SendTo(bytes, broadcastEndPoint);
+				broadcastHostSocket.SendTo(bytes, subnetBroadcastEndPoint);
 				
-				IPEndPoint endPointEndPoint = new IPEndPoint( endPointIpAddress, portNumber );
-				broadcastHostSocket.SendTo(bytes, endPointEndPoint);
+				IPEndPoint broadcastEndPoint = new IPEndPoint( broadcastIpAddress, portNumber );
+				broadcastHostSocket.SendTo(bytes, broadcastEndPoint);
 			}
 			catch( Exception e )
 			{

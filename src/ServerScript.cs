@@ -53,13 +53,13 @@ public class ServerScript
         public bool notificationReceived = false;
         public bool chatReceived = false;
        
-        public ServerClient(Thread thread, Socket socket, Vector3 position, Vector3 rotation, uint playerIndex)
+        public ServerClient(Thread thread, Socket socket, Vector3 position, Vector3 rotation, uint playerId)
         {
             this.position = position;
             this.rotation = rotation;
             this.thread = thread;
             this.socket = socket;        
-            this.playerId = playerIndex;  
+            this.playerId = playerId;  
             this.anyClientsDisconnected = false;
             this.score = 0;
 
@@ -207,7 +207,7 @@ public class ServerScript
 		{   
 
 			Thread.Sleep(1000);
-            bool check = true;
+            bool allClientsNotified = true;
             List<ServerClient> clientsToCheck;
 
             lock (clientThreadsLock)
@@ -216,7 +216,7 @@ public class ServerScript
                 {
                     if (clientThreads[ii].anyClientsDisconnected == true)
                     {
-                        check = false;
+                        allClientsNotified = false;
                         break;
                     }
                 }
@@ -243,7 +243,7 @@ public class ServerScript
                 lock (clientThreadsLock)
                     Debug.LogError("Client threads: " + clientThreads.Count);
 			
-                if (((check == true) && (clientsThatDisconnected.Count > 0)))
+                if (((allClientsNotified == true) && (clientsThatDisconnected.Count > 0)))
 				{
 					clientsThatDisconnected.Clear();
 				}
@@ -369,7 +369,7 @@ public class ServerScript
         bytes[currentBufferIndex] = (byte)PacketType.kPlayer;
         currentBufferIndex++;
 
-        int clientWhere = 0;
+        int clientIndex = 0;
 
         lock (clientThreadsLock)
         {
@@ -435,14 +435,14 @@ public class ServerScript
                     BuildPosition(ref i, ref currentBufferIndex, ref bytes);
                 }
                 else {
-                    clientWhere = i;
+                    clientIndex = i;
                 }
             }
         }
 
         //need to make sure this positions byte array is at the end of packet, because it is the updating position of client. 
 
-        BuildPosition(ref clientWhere, ref currentBufferIndex, ref bytes);
+        BuildPosition(ref clientIndex, ref currentBufferIndex, ref bytes);
 
         client.socket.Send(bytes);
           
@@ -457,11 +457,11 @@ public class ServerScript
 		currentBufferIndex++;
 
         if (chatMessage != string.Empty) {
-            byte[] tempChat = Encoding.ASCII.GetBytes(chatMessage);
-            Array.Copy(BitConverter.GetBytes(tempChat.Length), 0, bytes, currentBufferIndex, 4);
+            byte[] messageBytes = Encoding.ASCII.GetBytes(chatMessage);
+            Array.Copy(BitConverter.GetBytes(messageBytes.Length), 0, bytes, currentBufferIndex, 4);
             currentBufferIndex += 4;
-            Array.Copy(tempChat, 0, bytes, currentBufferIndex, tempChat.Length);
-            currentBufferIndex += tempChat.Length;
+            Array.Copy(messageBytes, 0, bytes, currentBufferIndex, messageBytes.Length);
+            currentBufferIndex += messageBytes.Length;
         }
         else {
             Array.Copy(BitConverter.GetBytes(0), 0, bytes, currentBufferIndex, 4);
@@ -561,11 +561,11 @@ public class ServerScript
 
         for (int i = 0; i < numberIgnots; ++i) {
             Debug.LogError("Reading in picked up ignots: " + numberIgnots);
-            int tempIndex = BitConverter.ToInt32(bytes, currentBufferIndex);
+            int ignotId = BitConverter.ToInt32(bytes, currentBufferIndex);
             currentBufferIndex += 4;
 
             lock (ClientScript.ignotIdsLock)
-                ignotIds.Add(tempIndex);
+                ignotIds.Add(ignotId);
 
 			// Under clientThreadsLock, which SendPlayerPacket holds throughout, so no client thread
 			// counts a notification between the reset of the count and that of the flags.
