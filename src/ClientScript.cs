@@ -514,7 +514,7 @@ public class ClientScript : MonoBehaviour {
 	        Array.Copy(BitConverter.GetBytes(ignotIds.Count), 0, bytes, currentBufferIndex, 4);
 	        currentBufferIndex += 4;
 
-	        for (int i = 0; i < ignotIds.Count; --i, ++i)
+	        for (int i = 0; i < ignotIds.Count; )
 	        {
 				Debug.LogError("We picked up: " + ignotIds.Count + " and sending.");
 	            Array.Copy(BitConverter.GetBytes(ignotIds[i]), 0, bytes, currentBufferIndex, 4);

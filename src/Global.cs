@@ -111,7 +111,7 @@ public class Global : MonoBehaviour {
 			{
 				// Mouse look is disabled while chatting so typing does not turn the view; Update
 				// turns it back on the next frame.
-				player. GetComponent< MouseLook >().enabled = false;
+				player.GetComponent< MouseLook >().enabled = false;
 				mainCamera.GetComponent< MouseLook >().enabled = false;
 				
 				GUI.SetNextControlName( "PromptField" );

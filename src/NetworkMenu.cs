@@ -157,7 +157,7 @@ public class NetworkMenu: MonoBehaviour
             // Only a hosting player has a server with clientThreads; a joined client shows no
             // count.
             if (GlobalScript.server != null && GlobalScript.server.clientThreads != null) {
-	              GUILayout.Label("Connections: " + GlobalScript.server.clientThreads.Count, new GUILayoutOption[0]);
+	              GUILayout.Label("Connections: " + GlobalScript.server.clientThreads.Count);
 				}
 
             if (GUILayout.Button("Stop", GUILayout.Width(kButtonWidth)))

@@ -240,10 +240,9 @@ public class ServerScript
 
             lock (clientThreadsLock)
             {
-                lock (clientThreadsLock)
-                    Debug.LogError("Client threads: " + clientThreads.Count);
+                Debug.LogError("Client threads: " + clientThreads.Count);
 			
-                if (((allClientsNotified == true) && (clientsThatDisconnected.Count > 0)))
+                if (allClientsNotified && clientsThatDisconnected.Count > 0)
 				{
 					clientsThatDisconnected.Clear();
 				}
