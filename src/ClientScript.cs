@@ -31,10 +31,10 @@ public class ClientScript : MonoBehaviour {
 	}
 	
 	private const int kTimeout = 10;
+	private const int kMaxNumberOfPlayers = 50;
 	/// <summary>
 	/// ReceiveAllPositions reads and sends in fixed 1024-byte packets.
 	/// </summary>
-	private const int kMaxNumberOfPlayers = 50;
 	private const uint kPacketSize = 1024;
 	
 	private Socket clientSocket;
