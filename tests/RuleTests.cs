@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The rules that the jobs rest on, met with packets and announcements made here.
+/// The rules that play rests on, met with packets and announcements made here.
 /// </summary>
 public class RuleTests : SceneTests
 {

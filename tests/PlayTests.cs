@@ -6,10 +6,10 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// One test a job of the game: this scene plays a host or a player, and processes of the start the
-/// others.
+/// One test for each thing a player does in the game: this scene plays a host or a player, and
+/// processes of the start the others.
 /// </summary>
-public class JobTests : SceneTests
+public class PlayTests : SceneTests
 {
     [Fact]
     public void StartShowsTheMenu()
