@@ -102,8 +102,9 @@ public class NetworkMenu: MonoBehaviour
             if (GUILayout.Button("Host", GUILayout.Width(kButtonWidth)))
             {
                 GlobalScript.server = new ServerScript();
-                // The server binds to connectionIP, the same field used for joining. The broadcast
-                // info is filled in before Begin, which starts the broadcast thread that reads it.
+                // The server is handed connectionIP, the same field used for joining, and listens on
+                // every interface. The broadcast info is filled in before Begin, which starts the
+                // broadcast thread that reads it.
                 GlobalScript.broadcastHost.hostInfo.port = hostPort;
                 GlobalScript.broadcastHost.hostInfo.numberOfSlots = hostSlots;
                 GlobalScript.broadcastHost.hostInfo.serverName = hostName;

@@ -88,17 +88,15 @@ public class ServerScript
                 
         serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-        IPAddress address = null;
-
         try
         {   
-            address = IPAddress.Parse(serverIp); // "127.0.0.1"
+            IPAddress.Parse(serverIp); // Text that is not an address fails here.
             IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, portNumber);
 
             serverSocket.Bind(localEndPoint);
             serverSocket.Listen(kMaxQueueSize);
         }
-        catch (Exception e)
+        catch (Exception)
         {
             Debug.LogError("Exception making server socket");
             serverSocket.Close();
