@@ -496,7 +496,7 @@ public class ServerScript
             Array.Copy(BitConverter.GetBytes(curClient.rotation.z), 0, bytes, currentBufferIndex, 4);
             currentBufferIndex += 4;
 
-            Array.Copy(BitConverter.GetBytes((short)curClient.score), 0, bytes, currentBufferIndex, 1);
+            Array.Copy(BitConverter.GetBytes(curClient.score), 0, bytes, currentBufferIndex, 1);
             currentBufferIndex += 1;
         }
     }
