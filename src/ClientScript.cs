@@ -229,14 +229,7 @@ public class ClientScript : MonoBehaviour {
 
         int currentBufferIndex = 0;
 		
-		// A packet can arrive in pieces; a closed connection gives 0 bytes.
-		int received = 0;
-		while( received < kPacketSize )
-		{
-			int count = clientSocket.Receive( bytes, received, (int)kPacketSize - received, SocketFlags.None );
-			if( count == 0 ) return false;
-			received += count;
-		}
+		if( !ServerScript.ReceiveWholePacket( clientSocket, bytes ) ) return false;
 
 		// The first byte picks the packet type; an unknown type returns false and ends the client
 		// thread.

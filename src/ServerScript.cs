@@ -501,17 +501,26 @@ public class ServerScript
         }
     }
 
+    /// <summary>
+    /// Fills the buffer from the socket, since a packet can arrive in pieces; false when the
+    /// connection is closed, which gives 0 bytes. The client reads its packets with it too.
+    /// </summary>
+    public static bool ReceiveWholePacket(Socket socket, byte[] bytes)
+    {
+        int received = 0;
+        while (received < bytes.Length)
+        {
+            int count = socket.Receive(bytes, received, bytes.Length - received, SocketFlags.None);
+            if (count == 0) return false;
+            received += count;
+        }
+        return true;
+    }
+
     bool ReceivePacket(ref ServerClient client)
     {
          byte[] bytes = new byte[kPacketSize];        
-         // A packet can arrive in pieces; a closed connection gives 0 bytes.
-         int received = 0;
-         while (received < kPacketSize)
-         {
-             int count = client.socket.Receive(bytes, received, (int)kPacketSize - received, SocketFlags.None);
-             if (count == 0) return false;
-             received += count;
-         }
+         if (!ReceiveWholePacket(client.socket, bytes)) return false;
 
          int currentBufferIndex = 0;
 
